@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ITS_UPDATER
+{
+    public partial class App : Application
+    {
+    }
+}
