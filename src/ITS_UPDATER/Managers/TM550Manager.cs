@@ -71,14 +71,16 @@ namespace ITS_UPDATER.Managers
                 _process.EnableRaisingEvents = true;
                 _process.Exited += ProcessEnd;
                 _process.ErrorDataReceived += ProcessError;
+                _process.OutputDataReceived += ProcessOutput;
                 var processName = "./FlashLoader/STM/STMFlashLoader.exe";
                 var processArgs = $"-c --pn {comPort} --br 115200 -i STM32F767_2048K -e --sec 7 0 1 2 3 4 5 6 -d --fn \"{path}\" --a 8000000 --o";
                 _process.StartInfo.Arguments = processArgs;
                 _process.StartInfo.FileName = processName;
                 _process.Start();
-                // Only standard error is read asynchronously, and each line it sends raises a
-                // popup in ProcessError.
+                // Each line on standard error raises a popup in ProcessError; each line on standard
+                // output is appended to the output file by ProcessOutput.
                 _process.BeginErrorReadLine();
+                _process.BeginOutputReadLine();
             }
             catch (Exception ex)
             {
@@ -196,6 +198,20 @@ namespace ITS_UPDATER.Managers
             var errorMessage = e.Data;
             AppCommon.PopUp($"Error during update process. Please retry." +
                     $"\n error : {errorMessage}", "Error", true);
+        }
+
+        private void ProcessOutput(object sender, DataReceivedEventArgs e)
+        {
+            // ReadOutputCmd rereads the whole file on every change.
+            if (e.Data == null) return;
+            try
+            {
+                File.AppendAllText(AppCommon.filePathCmdOutput, e.Data + "\n");
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("ERROR in ProcessOutput" + ex);
+            }
         }
 
         private void ProcessMsg(String fileTxt)
