@@ -21,10 +21,10 @@ namespace ITS_UPDATER.Managers
             TM550.ProtocoleControler.Instance.ClosePort();
 
             string? pathToProg = SettingsManager.Instance.Path;
-            DropdownData? dd1 = SettingsManager.Instance.Device;
-            DropdownData? dd2 = SettingsManager.Instance.ComPort;
+            DropdownData? device = SettingsManager.Instance.Device;
+            DropdownData? comPort = SettingsManager.Instance.ComPort;
 
-            if (pathToProg != null && dd1 != null && dd2 != null)
+            if (pathToProg != null && device != null && comPort != null)
             {
                 // Checked before the button is disabled so a missing file leaves the UI usable.
                 if (!File.Exists(pathToProg))
@@ -42,7 +42,7 @@ namespace ITS_UPDATER.Managers
                 Settings.Default.IsUpdating = true;
                 Settings.Default.Save();
                 //launch task
-                switch (dd1.Id)
+                switch (device.Id)
                 {
                     case "TM550":
                         {
@@ -50,14 +50,14 @@ namespace ITS_UPDATER.Managers
                             TM550Manager.Instance.init(output, buttonUpdate);
                             // TM550 is given the port Id, while Docking below is given the port
                             // Name.
-                            TM550Manager.Instance.UpdateProcess(pathToProg, dd2.Id);
+                            TM550Manager.Instance.UpdateProcess(pathToProg, comPort.Id);
                             break;
                         }
                     case "Docking":
                         {
                             output.Text += "Update with Docking protocol.\n";
                             DockingManager.Instance.Init(output, buttonUpdate);
-                            DockingManager.Instance.Update(pathToProg, dd2.Name);
+                            DockingManager.Instance.Update(pathToProg, comPort.Name);
                             break;
                         }
                     default:
