@@ -107,7 +107,6 @@ namespace ITS_UPDATER.Managers
             // output file at its exact full path is handled.
             if (e.ChangeType != WatcherChangeTypes.Changed || e.FullPath != AppCommon.filePathCmdOutput)
                 return;
-            string txt = "";
             try
             {
                 if (_process == null)
@@ -118,9 +117,8 @@ namespace ITS_UPDATER.Managers
                     return;
                 }
                 var fileTxt = File.ReadAllText(AppCommon.filePathCmdOutput);
-                txt = fileTxt;
 
-                if (txt.Contains("[KO]"))
+                if (fileTxt.Contains("[KO]"))
                 {
                     _showSuccess = false;
                     Trace.WriteLine("process try to end process");
