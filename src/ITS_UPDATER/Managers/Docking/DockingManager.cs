@@ -131,22 +131,14 @@ internal class DockingManager
             sp.WriteLine("a");
             System.Diagnostics.Trace.WriteLine("send  a ");
             
-            string test1 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test1);
-            string test2 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test2);
-            string test3 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test3);
-            string test4 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test4);
-            string test5 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test5);
-            string test6 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test6);
-            string test7 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test7);
-            string test8 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test8);
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
 
             Task.Delay(500).Wait();
 
@@ -154,10 +146,8 @@ internal class DockingManager
             sp.WriteLine("1");
             System.Diagnostics.Trace.WriteLine("send  1 ");
             
-            string test9 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test9);
-            string test10 = sp.ReadLine();
-            System.Diagnostics.Trace.WriteLine("readed data : " + test10);
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
+            System.Diagnostics.Trace.WriteLine("readed data : " + sp.ReadLine());
 
             Task.Delay(100).Wait();
 
@@ -199,8 +189,7 @@ internal class DockingManager
             System.Diagnostics.Trace.WriteLine("test DlNewProg");
             Instance.updateFilePath = pathNewProg;
 
-            string number = port;
-            System.Diagnostics.Trace.WriteLine("test DlNewProg - file exist - port : " + port + " // number :" + number);
+            System.Diagnostics.Trace.WriteLine("test DlNewProg - file exist - port : " + port + " // number :" + port);
             bool success = openPort(port);
 
             if (success)
@@ -293,17 +282,16 @@ internal class DockingManager
 
         Thread.Sleep(1000);
         sp.ReadLine();
-        string test1 = sp.ReadLine();
-        string test2 = sp.ReadLine();
-        System.Diagnostics.Trace.WriteLine("msg1 : \n" + test2);
-        string test3 = sp.ReadLine();
-        string test4 = sp.ReadLine();
-        System.Diagnostics.Trace.WriteLine("msg2 : \n" + test4);
+        sp.ReadLine();
+        string msg1 = sp.ReadLine();
+        System.Diagnostics.Trace.WriteLine("msg1 : \n" + msg1);
+        sp.ReadLine();
+        string msg2 = sp.ReadLine();
+        System.Diagnostics.Trace.WriteLine("msg2 : \n" + msg2);
 
-        addDisplayedText(test4);
-        addDisplayedText(test2);
-        string test5 = sp.ReadExisting();
-        System.Diagnostics.Trace.WriteLine("last data : \n" + test5);
+        addDisplayedText(msg2);
+        addDisplayedText(msg1);
+        System.Diagnostics.Trace.WriteLine("last data : \n" + sp.ReadExisting());
 
         sp.WriteLine("2");
         addDisplayedText("Starting..");
