@@ -250,14 +250,14 @@ internal class DockingManager
     /// </summary>
     private void resultEventHandler(object sender, EventArgs dlEvent)
     {
-        string dataPort = (string)sender;
+        string result = (string)sender;
 
-        if (dataPort == "success")
+        if (result == "success")
         {
             //end progress display
-            dataPort = "Upload is succesful !";
-            System.Diagnostics.Trace.WriteLine(dataPort);
-            addDisplayedText(dataPort);
+            result = "Upload is succesful !";
+            System.Diagnostics.Trace.WriteLine(result);
+            addDisplayedText(result);
             if (Instance._sp != null)
             {
 
@@ -266,7 +266,7 @@ internal class DockingManager
             }
         }
         else
-            addDisplayedText(dataPort);
+            addDisplayedText(result);
     }
 
     /// <summary>
