@@ -150,7 +150,7 @@ internal class ProtocoleControler: IDisposable
         foreach (byte ch in ccheck)
         {
             byte[] chr = { ch };
-            WriteLine(BitConverter.ToString(chr) + " , " + Encoding.UTF8.GetString(chr, 0, 1).ToString());
+            WriteLine(BitConverter.ToString(chr) + " , " + Encoding.UTF8.GetString(chr, 0, 1));
         }
         return ccheck;
     }
