@@ -47,8 +47,8 @@ public class ProtocoleControlerTests : IDisposable
         ProtocoleControler.Instance.GetTM_ID_cmd();
         Assert.Equal("#SN\t00A1\r\n", Receive(10));
 
-        _device.Write("SN 1234 X");
-        // Shorter pauses reached the port here as one piece.
+        // The reply is cut after an earlier frame's CR LF; shorter pauses reached the port as one piece.
+        _device.Write("AK R\t0000\r\nSN 1234 X");
         Thread.Sleep(1500);
         _device.Write(" 2.5\t0000\r");
 

@@ -226,8 +226,8 @@ internal class ProtocoleControler: IDisposable
     }
 
     /// <summary>
-    /// Splits incoming text on CR. A chunk with no CR at all is kept in memString and prefixed to
-    /// the next read.
+    /// Splits incoming text on CR. Text after the last CR is kept in memString and prefixed to the
+    /// next read.
     /// </summary>
     private void OnDataReceived(object sender, SerialDataReceivedEventArgs e)
     {
@@ -259,9 +259,8 @@ internal class ProtocoleControler: IDisposable
                 }
                 
                 Console.WriteLine("Data parsed :" + msg);
-                // Only a piece equal to the whole buffer is held back; pieces from a buffer that
-                // contained a CR are all processed.
-                if (msg == indata)
+                // The last piece of a buffer that does not end with CR is an unfinished frame.
+                if (ReferenceEquals(msg, Messages[^1]) && !indata.EndsWith(stringSeparator))
                 {
                     memString = msg;
                     Console.WriteLine("Data memString :" + memString);
