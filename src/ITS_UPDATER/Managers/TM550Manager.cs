@@ -36,6 +36,7 @@ namespace ITS_UPDATER.Managers
             _watcher.EnableRaisingEvents = true;
             updateFileName = "";
             updateFileSizeinBytes = 0;
+            _showSuccess = false;
         }
 
         public void dispose()
@@ -131,7 +132,7 @@ namespace ITS_UPDATER.Managers
                 else
                 {
                     // Any read without "[KO]" sets success, so the result reported at exit comes
-                    // from the last read of the output file.
+                    // from the last read of the output file, and from the loader's exit code.
                     _showSuccess = true;
                 }
                 ProcessMsg(fileTxt);
@@ -146,7 +147,7 @@ namespace ITS_UPDATER.Managers
         {
             // When there is no process, 111 is shown as the error code.
             var exitCode = _process?.ExitCode ?? 111;
-            if (Instance._showSuccess)
+            if (Instance._showSuccess && exitCode == 0)
             {
                 // Exited is raised off the UI thread, so the text box may only be touched through
                 // the dispatcher.
