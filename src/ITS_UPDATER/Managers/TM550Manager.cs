@@ -194,6 +194,8 @@ namespace ITS_UPDATER.Managers
 
         private void ProcessError(object sender, DataReceivedEventArgs e)
         {
+            // Null data marks the end of the stream, not an error line.
+            if (e.Data == null) return;
             var errorMessage = e.Data;
             AppCommon.PopUp($"Error during update process. Please retry." +
                     $"\n error : {errorMessage}", "Error", true);
