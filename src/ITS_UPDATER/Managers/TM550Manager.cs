@@ -63,6 +63,7 @@ namespace ITS_UPDATER.Managers
                 // The file size is the denominator of the download percentage in ProcessPercent.
                 Instance.updateFileSizeinBytes = fi.Length;
                 Instance.updateFileName = fi.Name;                
+                _process?.Dispose();
                 _process = new Process();
                 _process.StartInfo.UseShellExecute = false;
                 _process.StartInfo.RedirectStandardOutput = true;
