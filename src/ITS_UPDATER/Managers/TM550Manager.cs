@@ -88,6 +88,10 @@ namespace ITS_UPDATER.Managers
             {
                 Trace.WriteLine("ERROR in UpdateProcess" + ex);
                 AppCommon.PopUp("Fail to launch update process.", "Error", true);
+                // No loader runs, so ProcessEnd will not give the button back.
+                if (_button != null) _button.IsEnabled = true;
+                Properties.Settings.Default.IsUpdating = false;
+                Properties.Settings.Default.Save();
                 try
                 {
                     var folder = AppCommon.GetBaseFolder();
