@@ -36,8 +36,8 @@ namespace ITS_UPDATER.Managers
                 //clean temporary file
                 if (File.Exists(filePathCmdOutput)) File.Delete(filePathCmdOutput);
 
-                // The button and IsUpdating are reset by the manager that runs the update, not
-                // here.
+                // The button and IsUpdating are reset by the manager that runs the update, or below
+                // when no manager runs.
                 buttonUpdate.IsEnabled = false;
                 Settings.Default.IsUpdating = true;
                 Settings.Default.Save();
@@ -62,6 +62,9 @@ namespace ITS_UPDATER.Managers
                         }
                     default:
                         {
+                            buttonUpdate.IsEnabled = true;
+                            Settings.Default.IsUpdating = false;
+                            Settings.Default.Save();
                             break;
                         }
                 }
