@@ -102,8 +102,8 @@ internal class DockingManager
     }
 
     /// <summary>
-    /// Runs the whole docking session on a 9600 baud port. Returns false on a read timeout so the
-    /// caller reports failure.
+    /// Runs the whole docking session on a 9600 baud port. Returns false on a read timeout or a port
+    /// that fails, so the caller reports failure.
     /// </summary>
     private bool openPort(string port)
     {
@@ -119,9 +119,9 @@ internal class DockingManager
         
         sp.ReadTimeout = 5000;
         sp.BaudRate = 9600;
-        sp.Open();
         try
         {
+            sp.Open();
 
             addDisplayedText("initialising ...");
 
@@ -155,7 +155,7 @@ internal class DockingManager
             sendFileToDocking(sp);
 
         }
-        catch (TimeoutException ex)
+        catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
         {
             addDisplayedText("Error : Docking unreachable.");
             System.Diagnostics.Trace.WriteLine(ex.ToString());
