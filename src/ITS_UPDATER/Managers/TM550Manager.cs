@@ -30,6 +30,7 @@ namespace ITS_UPDATER.Managers
             _button = buttonUpdate;
             _output = output;
             _output.Text = "";
+            _watcher?.Dispose();
             _watcher = new FileSystemWatcher(Directory.GetCurrentDirectory());
             _watcher.Changed += ReadOutputCmd;
             _watcher.Filter = "*.txt";
